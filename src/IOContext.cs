@@ -383,7 +383,7 @@ namespace WBFSSync
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         static extern int ReadFile(int handle, sbyte[] buffer, uint count, ref uint bytesRead, int lpOverlapped);
 
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern int ReadFile(int handle, char[] buffer, uint count, ref uint bytesRead, int lpOverlapped);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
@@ -437,7 +437,7 @@ namespace WBFSSync
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         static extern int WriteFile(int handle, sbyte[] buffer, uint count, ref uint bytesWritten, int lpOverlapped);
 
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern int WriteFile(int handle, char[] buffer, uint count, ref uint bytesWritten, int lpOverlapped);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
@@ -606,7 +606,7 @@ namespace WBFSSync
             {
                 result = Marshal.GetLastWin32Error();
                 Log.SendMessage(name, -1013, result, LogMessageType.Error);
-                return IORet.RET_IO_ERROR_READING;
+                return IORet.RET_IO_ERROR_WRITING;
             }
             result = 0;
             return IORet.RET_IO_OK;
