@@ -241,6 +241,8 @@ namespace WBFSSync
                     // kill flag is only checked between requests.
                     asyncThread.Abort();
                 }
+                // An idle worker leaves its loop at the next poll.
+                threadinfo.kill_thread = true;
                 if (lockedByMe)
                     Unlock();
                 // The handle field is cleared only after this call, so IOManager still sees which
@@ -267,6 +269,7 @@ namespace WBFSSync
                 {
                     asyncThread.Abort();
                 }
+                threadinfo.kill_thread = true;
                 if (lockedByMe)
                     Unlock();
                 IOManager.ReleaseContext(this, true);
@@ -296,14 +299,15 @@ namespace WBFSSync
 
         /// <summary>
         /// Asks the worker to stop and waits until it reports it has left its loop. A request still
-        /// running finishes first. Calling it without a prior PrepareForAsync does nothing.
+        /// running finishes first; a worker aborted by Close is waited for until it has ended.
+        /// Calling it without a prior PrepareForAsync does nothing.
         /// </summary>
         public IORet FreeAsync()
         {
             if (asyncThread != null)
             {
                 threadinfo.kill_thread = true;
-                while (!threadinfo.thread_returned)
+                while (!threadinfo.thread_returned && asyncThread.IsAlive)
                     System.Threading.Thread.Sleep(1);
                 asyncThread = null;
             }
@@ -540,9 +544,11 @@ namespace WBFSSync
                 Log.SendMessage(name, MessageIDs.ERROR_INVALID_BUFFERTYPE, "typeof(buffer)", LogMessageType.Error);
                 return IORet.RET_IO_INVALIDARG;
             }
-            // handle.position advances by the bytes the kernel reports even when the call fails,
-            // so the shared handle's cached offset follows the real file pointer after a partial
-            // transfer; this must come before the ret check for that reason.
+            // position and handle.position advance by the bytes the kernel reports even when the
+            // call fails, so this context's position and the shared handle's cached offset follow
+            // the real file pointer after a partial transfer; this must come before the ret check
+            // for that reason.
+            position += cnt;
             handle.position += cnt;
             if (ret == 0)
             {
@@ -601,6 +607,7 @@ namespace WBFSSync
                 Log.SendMessage(name, MessageIDs.ERROR_INVALID_BUFFERTYPE, "typeof(buffer)", LogMessageType.Error);
                 return IORet.RET_IO_INVALIDARG;
             }
+            position += cnt;
             handle.position += cnt;
             if(ret == 0)
             {
@@ -614,6 +621,9 @@ namespace WBFSSync
         }
         public IORet ReadAsync(System.Array buffer, long pos, int count)
         {
+            // The shared file pointer must not move under a request that is still running.
+            if (working)
+                return IORet.RET_IO_ALREADY_WORKING;
             Seek(pos);
             return ReadAsync(buffer, count);
         }
@@ -631,17 +641,20 @@ namespace WBFSSync
                 return IORet.RET_IO_ALREADY_WORKING;
 
 
-            // Buffer and count are stored before operation, because the worker starts as soon as
-            // it sees operation set; the caller must keep the buffer alive and untouched until
-            // Working turns false.
+            // Buffer, count and working are set before operation, because the worker starts as
+            // soon as it sees operation set and clears working when done; the caller must keep the
+            // buffer alive and untouched until Working turns false.
             threadinfo.array = buffer;
             threadinfo.count = count;
-            threadinfo.operation = 1;
             working = true;
+            threadinfo.operation = 1;
             return IORet.RET_IO_OK;
         }
         public IORet WriteAsync(System.Array buffer, long pos, int count)
         {
+            // The shared file pointer must not move under a request that is still running.
+            if (working)
+                return IORet.RET_IO_ALREADY_WORKING;
             Seek(pos);
             return WriteAsync(buffer, count);
         }
@@ -659,8 +672,8 @@ namespace WBFSSync
 
             threadinfo.array = buffer;
             threadinfo.count = count;
-            threadinfo.operation = 2;
             working = true;
+            threadinfo.operation = 2;
             return IORet.RET_IO_OK;
 
         }
@@ -684,6 +697,7 @@ namespace WBFSSync
                 Log.SendMessage(name, MessageIDs.ERROR_CONTEXT_NOT_LOCKED, null, LogMessageType.Error);
                 return ret;
             }
+            result = 0;
             if (DeviceIoControl(handle.handle, 0x00074004, System.IntPtr.Zero, 0, ref ret, sizeOfRet, ref bytesret, 0) == 0)
             {
                 result = Marshal.GetLastWin32Error();
@@ -708,6 +722,7 @@ namespace WBFSSync
                 Log.SendMessage(name, MessageIDs.ERROR_CONTEXT_NOT_LOCKED, null, LogMessageType.Error);
                 return ret;
             }
+            result = 0;
             if(DeviceIoControl(handle.handle, 0x00070000, System.IntPtr.Zero, 0, ref ret, sizeOfRet, ref bytesret, 0) == 0)
             {
                 result = Marshal.GetLastWin32Error();
@@ -724,7 +739,7 @@ namespace WBFSSync
         public byte ReadByte()
         {
             // Each typed read moves both this context's position and the shared handle's offset by
-            // the value size, so later seeks to the same offset are skipped. On failure the
+            // the bytes read, so later seeks to the same offset are skipped. On failure the
             // pointers are not advanced and the zero default or partial value is returned with
             // Result set.
             if (!lockedByMe)
@@ -741,8 +756,8 @@ namespace WBFSSync
                 return b;
             }
             result = 0;
-            position++;
-            handle.position++;
+            position += cnt;
+            handle.position += cnt;
             return b;
         }
         public char ReadChar()
@@ -761,8 +776,8 @@ namespace WBFSSync
                 return c;
             }
             result = 0;
-            position += 2;
-            handle.position += 2;
+            position += cnt;
+            handle.position += cnt;
             return c;
         }
         public int ReadInt32()
@@ -781,8 +796,8 @@ namespace WBFSSync
                 return i;
             }
             result = 0;
-            position += 4;
-            handle.position += 4;
+            position += cnt;
+            handle.position += cnt;
             return i;
         }
         public uint ReadUInt32()
@@ -801,8 +816,8 @@ namespace WBFSSync
                 return i;
             }
             result = 0;
-            position += 4;
-            handle.position += 4;
+            position += cnt;
+            handle.position += cnt;
             return i;
         }
         public short ReadInt16()
@@ -821,8 +836,8 @@ namespace WBFSSync
                 return i;
             }
             result = 0;
-            position += 2;
-            handle.position += 2;
+            position += cnt;
+            handle.position += cnt;
             return i;
         }
         public ushort ReadUInt16()
@@ -841,8 +856,8 @@ namespace WBFSSync
                 return i;
             }
             result = 0;
-            position += 2;
-            handle.position += 2;
+            position += cnt;
+            handle.position += cnt;
             return i;
         }
         public long ReadInt64()
@@ -861,8 +876,8 @@ namespace WBFSSync
                 return l;
             }
             result = 0;
-            position += 8;
-            handle.position += 8;
+            position += cnt;
+            handle.position += cnt;
             return l;
         }
         public ulong ReadUInt64()
@@ -881,8 +896,8 @@ namespace WBFSSync
                 return l;
             }
             result = 0;
-            position += 8;
-            handle.position += 8;
+            position += cnt;
+            handle.position += cnt;
             return l;
         }
 
@@ -915,8 +930,8 @@ namespace WBFSSync
                     Log.SendMessage(name, -1011, result, LogMessageType.Error);
                     return sb.ToString();
                 }
-                position += size;
-                handle.position += size;
+                position += cnt;
+                handle.position += cnt;
                 // The terminator is consumed and counted in position, so after the call the
                 // pointer sits just past the zero, ready for the next field.
                 if (c == '\0')
@@ -950,8 +965,8 @@ namespace WBFSSync
                     Log.SendMessage(name, -1011, result, LogMessageType.Error);
                     return sb.ToString();
                 }
-                position += size;
-                handle.position += size;
+                position += cnt;
+                handle.position += cnt;
                 if (c == '\0')
                     break;
                 sb.Append(c);

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using WBFSSync;
 using Xunit;
 
@@ -44,12 +46,14 @@ namespace DiskIO.Tests
 
         static void RoundTrip<T>(IIOContext context, string path, long pos, T[] data)
         {
+            byte[] expected = new byte[Buffer.ByteLength(data)];
             Assert.Equal(IORet.RET_IO_OK, context.Write(data, pos, data.Length));
+            Assert.Equal(pos + expected.Length, context.Position);
             T[] back = new T[data.Length];
             Assert.Equal(IORet.RET_IO_OK, context.Read(back, pos, data.Length));
+            Assert.Equal(pos + expected.Length, context.Position);
             Assert.Equal(data, back);
 
-            byte[] expected = new byte[Buffer.ByteLength(data)];
             Buffer.BlockCopy(data, 0, expected, 0, expected.Length);
             byte[] onDisk = new byte[expected.Length];
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -100,9 +104,10 @@ namespace DiskIO.Tests
             try
             {
                 Assert.Equal(IORet.RET_IO_OK, context.WriteAsync(data, 0, data.Length));
-                Assert.Equal(IORet.RET_IO_ALREADY_WORKING, context.ReadAsync(back, 0, data.Length));
+                Assert.Equal(IORet.RET_IO_ALREADY_WORKING, context.ReadAsync(back, 8, data.Length));
                 WaitWhileWorking(context);
                 Assert.Equal(0, context.Result);
+                Assert.Equal(data.Length * 4L, context.Position);
 
                 Assert.Equal(IORet.RET_IO_OK, context.ReadAsync(back, 0, data.Length));
                 WaitWhileWorking(context);
@@ -114,6 +119,23 @@ namespace DiskIO.Tests
                 context.FreeAsync();
             }
             context.Close();
+        }
+
+        [Fact]
+        public void CloseStopsTheBackgroundWorker()
+        {
+            IIOContext idle = Locked(NewFile(0));
+            idle.PrepareForAsync();
+            Thread worker = (Thread)idle.GetType().GetField("asyncThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(idle);
+            idle.Close();
+            Assert.True(worker.Join(5000));
+
+            // A request still running is aborted; FreeAsync afterwards must not wait for it.
+            IIOContext busy = Locked(NewFile(0));
+            busy.PrepareForAsync();
+            Assert.Equal(IORet.RET_IO_OK, busy.WriteAsync(new int[1 << 22], 0, 1 << 22));
+            busy.Close();
+            Assert.True(Task.Run(() => busy.FreeAsync()).Wait(5000));
         }
 
         [Fact]
