@@ -744,7 +744,7 @@ namespace WBFSSync
             // Result set.
             if (!lockedByMe)
             {
-                result = -1001;
+                result = (int)MessageIDs.ERROR_CONTEXT_NOT_LOCKED;
                 return 0;
             }
             byte b = 0;
@@ -764,7 +764,7 @@ namespace WBFSSync
         {
             if (!lockedByMe)
             {
-                result = (int)(MessageIDs.ERROR_CONTEXT_NOT_LOCKED);
+                result = (int)MessageIDs.ERROR_CONTEXT_NOT_LOCKED;
                 return '\0';
             }
             char c = '\0';
@@ -784,7 +784,7 @@ namespace WBFSSync
         {
             if (!lockedByMe)
             {
-                result = (int)(MessageIDs.ERROR_CONTEXT_NOT_LOCKED);
+                result = (int)MessageIDs.ERROR_CONTEXT_NOT_LOCKED;
                 return 0;
             }
             int i = 0;
@@ -804,7 +804,7 @@ namespace WBFSSync
         {
             if (!lockedByMe)
             {
-                result = (int)(MessageIDs.ERROR_CONTEXT_NOT_LOCKED);
+                result = (int)MessageIDs.ERROR_CONTEXT_NOT_LOCKED;
                 return 0;
             }
             uint i = 0;
@@ -824,7 +824,7 @@ namespace WBFSSync
         {
             if (!lockedByMe)
             {
-                result = (int)(MessageIDs.ERROR_CONTEXT_NOT_LOCKED);
+                result = (int)MessageIDs.ERROR_CONTEXT_NOT_LOCKED;
                 return 0;
             }
             short i = 0;
@@ -844,7 +844,7 @@ namespace WBFSSync
         {
             if (!lockedByMe)
             {
-                result = (int)(MessageIDs.ERROR_CONTEXT_NOT_LOCKED);
+                result = (int)MessageIDs.ERROR_CONTEXT_NOT_LOCKED;
                 return 0;
             }
             ushort i = 0;
@@ -864,7 +864,7 @@ namespace WBFSSync
         {
             if (!lockedByMe)
             {
-                result = (int)(MessageIDs.ERROR_CONTEXT_NOT_LOCKED);
+                result = (int)MessageIDs.ERROR_CONTEXT_NOT_LOCKED;
                 return 0;
             }
             long l = 0;
@@ -884,7 +884,7 @@ namespace WBFSSync
         {
             if (!lockedByMe)
             {
-                result = (int)(MessageIDs.ERROR_CONTEXT_NOT_LOCKED);
+                result = (int)MessageIDs.ERROR_CONTEXT_NOT_LOCKED;
                 return 0;
             }
             ulong l = 0;
@@ -909,7 +909,7 @@ namespace WBFSSync
         {
             if (!lockedByMe)
             {
-                result = (int)(MessageIDs.ERROR_CONTEXT_NOT_LOCKED);
+                result = (int)MessageIDs.ERROR_CONTEXT_NOT_LOCKED;
                 return "";
             }
             StringBuilder sb = new StringBuilder();
@@ -948,7 +948,7 @@ namespace WBFSSync
         {
             if (!lockedByMe)
             {
-                result = (int)(MessageIDs.ERROR_CONTEXT_NOT_LOCKED);
+                result = (int)MessageIDs.ERROR_CONTEXT_NOT_LOCKED;
                 return "";
             }
             StringBuilder sb = new StringBuilder();
