@@ -677,7 +677,7 @@ namespace WBFSSync
             return IORet.RET_IO_OK;
 
         }
-        #region DSL (Data Structure Lookahead) I/O
+        #region Device Queries
         /// <summary>
         /// Asks the device for its partition information through DeviceIoControl. Without the lock,
         /// or if the call fails, the returned struct is left as its zero default, so callers must
